@@ -174,8 +174,8 @@ public struct ZFFilter
 	}
 
 	/// <summary>
-	/// These are the only statuses given to OnConversionDoneEvent. Every error code except success
-	/// becomes UnkownError.
+	/// These are the only statuses given to OnConversionDoneEvent. A lost helper becomes SlaveLost,
+	/// every other error code except success becomes UnkownError.
 	/// </summary>
 	public enum Result
 	{
@@ -271,9 +271,8 @@ public struct ZFFilter
 
         private bool isTZF(string file)
         {
-            // This check is case-sensitive, so ".TZF" does not match, while _GetCommands
-            // lowercases before comparing.
-            return Path.GetExtension(file) == ".tzf";
+            // Lowercased before comparing, as _GetCommands does, so ".TZF" matches too.
+            return Path.GetExtension(file).ToLower() == ".tzf";
         }
 
         ~TzfCreator()
@@ -633,7 +632,7 @@ public struct ZFFilter
         /// <summary>
         /// This runs on its own thread so the async start returns at once. Done is always raised,
         /// through finally, with UnkownError if the copy fails. Progress is reported as 0 and then
-        /// 1, so the scale here is a fraction and not 0 to 100.
+        /// 100, a percentage as the helper reports it.
         /// </summary>
         private System.Threading.Thread CopyTZF(string inFile, string outFile)
         {
@@ -648,7 +647,7 @@ public struct ZFFilter
 
                     // The last argument true overwrites an existing output file.
                     File.Copy(inFile, outFile, true);
-                    master_OnProgressEvent(1);
+                    master_OnProgressEvent(100);
                 }
                 catch
                 {
@@ -1099,7 +1098,8 @@ public struct ZFFilter
         }
 
         /// <summary>
-        /// Every code except Success becomes UnkownError, including codes not listed here.
+        /// Success becomes Ok and ConnectionLost SlaveLost. Every other code becomes UnkownError,
+        /// including codes not listed here.
         /// </summary>
         private Result GetResultFromError(CastorNet.ErrorCode aCode)
         {
@@ -1123,7 +1123,7 @@ public struct ZFFilter
                     }
                 case CastorNet.ErrorCode.ConnectionLost:
                     {
-                        return Result.UnkownError;
+                        return Result.SlaveLost;
                     }
                 default:
                     return Result.UnkownError;

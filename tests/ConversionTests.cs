@@ -146,16 +146,39 @@ namespace Tzf.Net.Tests
 		}
 
 		[Fact]
+		public void HelperLostTwiceEndsAsSlaveLost()
+		{
+			ConversionCommand command = Assert.Single(TzfCreator.GetCommands(Write("scan.fls", "fls"), mFolder));
+			TzfCreator creator = Creator(command);
+			int asked = 0;
+			creator.OnFlsOptionEvent += (importer, options) =>
+			{
+				asked++;
+				foreach (Process helper in Process.GetProcesses().Where(p => p.ProcessName.StartsWith("ConvertToTZFApp")))
+				{
+					helper.Kill();
+					helper.WaitForExit();
+				}
+				return options;
+			};
+
+			creator.StartImportAsync();
+
+			Assert.Equal(Result.SlaveLost, Done());
+			Assert.Equal(2, asked);
+		}
+
+		[Fact]
 		public void TzfThatNeedsNoWorkIsCopied()
 		{
-			string tzf = Write("scan.tzf", "TZF\ntilt=Compensated\nreprojected=1\ncolorAvailable=1\ncolor=1\nneedFiltering=0\n");
+			string tzf = Write("scan.TZF", "TZF\ntilt=Compensated\nreprojected=1\ncolorAvailable=1\ncolor=1\nneedFiltering=0\n");
 			ConversionCommand command = new ConversionCommand(tzf, Path.Combine(mFolder, "out", "copy.tzf"));
 
 			Creator(command).StartImportSync();
 
 			Assert.Equal(Result.Ok, Done());
 			Assert.Equal(File.ReadAllBytes(tzf), File.ReadAllBytes(command.Outpath));
-			Assert.Equal(new[] { 0f, 1f }, mProgress);
+			Assert.Equal(new[] { 0f, 100f }, mProgress);
 			Assert.Empty(mLog);
 		}
 	}
