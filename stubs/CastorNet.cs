@@ -59,7 +59,7 @@ namespace CastorNet
 		private StreamReader mOutput;
 		private StreamWriter mInput;
 		private Thread mReader;
-		private bool mKilled;
+		private volatile bool mKilled;
 
 		/// <summary>
 		/// Backslashes in the path are read as directory separators, since callers build it the
