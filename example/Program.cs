@@ -79,19 +79,21 @@ namespace Tzf.Net.Example
 				running.OnConversionDoneEvent += (importer, result) =>
 				{
 					status = result;
+					// Detached on the thread that raises done, since that thread clears the
+					// creator's link to its helper right after this handler.
+					importer.UnRef();
 					done.Set();
 				};
 				running.StartImportAsync();
 				done.Wait();
 				Console.WriteLine(running.OutputFile + ": " + status);
-				running.UnRef();
 				allOk &= status == Result.Ok;
 				if (cancelled)
 				{
 					break;
 				}
 			}
-			return allOk ? 0 : 1;
+			return allOk && !cancelled ? 0 : 1;
 		}
 	}
 }

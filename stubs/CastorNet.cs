@@ -12,7 +12,8 @@
 //   any other line        -> OnSlaveStdOut(line)
 // The master writes its messages to the helper's standard input as "code base64" lines; code is
 // the DataMessage's code in decimal, base64 its data. A helper whose output ends without DONE or
-// ERROR is reported through OnSlaveLost, or through OnSlaveJobDone(Cancel) when KillSlave ended it.
+// ERROR is reported through OnSlaveLost; KillSlave ends the helper and reports
+// OnSlaveJobDone(Cancel). Only the first of these endings is reported.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -59,7 +60,7 @@ namespace CastorNet
 		private StreamReader mOutput;
 		private StreamWriter mInput;
 		private Thread mReader;
-		private volatile bool mKilled;
+		private int mEnded;
 
 		/// <summary>
 		/// Backslashes in the path are read as directory separators, since callers build it the
@@ -89,9 +90,16 @@ namespace CastorNet
 			mReader.Start();
 		}
 
+		/// <summary>
+		/// True for the first ending only: the helper's own, its loss, or KillSlave.
+		/// </summary>
+		private bool End()
+		{
+			return Interlocked.Exchange(ref mEnded, 1) == 0;
+		}
+
 		private void Read()
 		{
-			bool ended = false;
 			string line;
 			while ((line = mOutput.ReadLine()) != null)
 			{
@@ -127,28 +135,24 @@ namespace CastorNet
 						cb(ToMessage(rest));
 						break;
 					case "DONE":
-						ended = true;
-						OnSlaveJobDone?.Invoke(Enum.Parse<ErrorCode>(rest));
+						if (End())
+						{
+							OnSlaveJobDone?.Invoke(Enum.Parse<ErrorCode>(rest));
+						}
 						break;
 					case "ERROR":
-						ended = true;
 						string[] error = rest.Split(' ', 2);
-						OnSlaveError?.Invoke(Enum.Parse<ErrorCode>(error[0]), error.Length > 1 ? error[1] : "");
+						if (End())
+						{
+							OnSlaveError?.Invoke(Enum.Parse<ErrorCode>(error[0]), error.Length > 1 ? error[1] : "");
+						}
 						break;
 					default:
 						OnSlaveStdOut?.Invoke(line);
 						break;
 				}
 			}
-			if (ended)
-			{
-				return;
-			}
-			if (mKilled)
-			{
-				OnSlaveJobDone?.Invoke(ErrorCode.Cancel);
-			}
-			else
+			if (End())
 			{
 				OnSlaveLost?.Invoke();
 			}
@@ -161,7 +165,8 @@ namespace CastorNet
 		}
 
 		/// <summary>
-		/// A helper that has already ended can't be written to; its ending is reported by Read.
+		/// A helper that has already ended can't be written to; its ending is reported by Read or
+		/// KillSlave.
 		/// </summary>
 		private void Write(DataMessage message)
 		{
@@ -192,12 +197,25 @@ namespace CastorNet
 			mReader?.Join();
 		}
 
+		/// <summary>
+		/// Reports the ending at once, unless the helper's own was reported first, so that it is
+		/// reported before a caller detaches.
+		/// </summary>
 		public void KillSlave()
 		{
-			if (mProcess != null && !mProcess.HasExited)
+			if (mProcess == null)
 			{
-				mKilled = true;
+				return;
+			}
+			// Taken before the kill, so that the loss the kill causes is not reported instead.
+			bool first = End();
+			if (!mProcess.HasExited)
+			{
 				mProcess.Kill(true);
+			}
+			if (first)
+			{
+				OnSlaveJobDone?.Invoke(ErrorCode.Cancel);
 			}
 		}
 

@@ -109,14 +109,16 @@ namespace Tzf.Net.Tests
 			Assert.False(File.Exists(command.Outpath));
 		}
 
-		[Fact]
-		public void CancelWhileTheHelperWaitsEndsWithoutRestart()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void CancelWhileTheHelperWaitsEndsWithoutRestart(bool killTask)
 		{
 			ConversionCommand command = Assert.Single(TzfCreator.GetCommands(Write("scan.fls", "fls"), mFolder));
 			TzfCreator creator = Creator(command);
 			creator.OnFlsOptionEvent += (importer, options) =>
 			{
-				importer.Cancel();
+				importer.Cancel(killTask);
 				return options;
 			};
 
