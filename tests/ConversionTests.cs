@@ -40,6 +40,17 @@ namespace Tzf.Net.Tests
 			return creator;
 		}
 
+		/// <summary>
+		/// A creator for a .fls job whose option requests the caller answers.
+		/// </summary>
+		private TzfCreator FlsCreator(OnFlsOptionRequestDelegate answer, out ConversionCommand command)
+		{
+			command = Assert.Single(TzfCreator.GetCommands(Write("scan.fls", "fls"), mFolder));
+			TzfCreator creator = Creator(command);
+			creator.OnFlsOptionEvent += answer;
+			return creator;
+		}
+
 		private Result Done()
 		{
 			Assert.True(mDone.TryTake(out Result result, TimeSpan.FromSeconds(30)), "no done event");
@@ -68,16 +79,14 @@ namespace Tzf.Net.Tests
 		[Fact]
 		public void OptionAnswersOfTheCallerAreUsedByTheHelper()
 		{
-			ConversionCommand fls = Assert.Single(TzfCreator.GetCommands(Write("scan.fls", "fls"), mFolder));
-			TzfCreator creator = Creator(fls);
 			int asked = 0;
-			creator.OnFlsOptionEvent += (importer, options) =>
+			TzfCreator creator = FlsCreator((importer, options) =>
 			{
 				asked++;
 				Assert.Equal(1, options.UseColor);
 				options.UseColor = 0;
 				return options;
-			};
+			}, out ConversionCommand fls);
 			creator.StartImportAsync();
 			Assert.Equal(Result.Ok, Done());
 			Assert.Equal(1, asked);
@@ -114,13 +123,11 @@ namespace Tzf.Net.Tests
 		[InlineData(true)]
 		public void CancelWhileTheHelperWaitsEndsWithoutRestart(bool killTask)
 		{
-			ConversionCommand command = Assert.Single(TzfCreator.GetCommands(Write("scan.fls", "fls"), mFolder));
-			TzfCreator creator = Creator(command);
-			creator.OnFlsOptionEvent += (importer, options) =>
+			TzfCreator creator = FlsCreator((importer, options) =>
 			{
 				importer.Cancel(killTask);
 				return options;
-			};
+			}, out ConversionCommand command);
 
 			creator.StartImportAsync();
 
@@ -133,13 +140,11 @@ namespace Tzf.Net.Tests
 		[Fact]
 		public void UnRefStopsTheEvents()
 		{
-			ConversionCommand command = Assert.Single(TzfCreator.GetCommands(Write("scan.fls", "fls"), mFolder));
-			TzfCreator creator = Creator(command);
-			creator.OnFlsOptionEvent += (importer, options) =>
+			TzfCreator creator = FlsCreator((importer, options) =>
 			{
 				importer.UnRef();
 				return options;
-			};
+			}, out ConversionCommand command);
 
 			creator.StartImportSync();
 
@@ -150,10 +155,8 @@ namespace Tzf.Net.Tests
 		[Fact]
 		public void HelperLostTwiceEndsAsSlaveLost()
 		{
-			ConversionCommand command = Assert.Single(TzfCreator.GetCommands(Write("scan.fls", "fls"), mFolder));
-			TzfCreator creator = Creator(command);
 			int asked = 0;
-			creator.OnFlsOptionEvent += (importer, options) =>
+			TzfCreator creator = FlsCreator((importer, options) =>
 			{
 				asked++;
 				foreach (Process helper in Process.GetProcesses().Where(p => p.ProcessName.StartsWith("ConvertToTZFApp")))
@@ -162,7 +165,7 @@ namespace Tzf.Net.Tests
 					helper.WaitForExit();
 				}
 				return options;
-			};
+			}, out _);
 
 			creator.StartImportAsync();
 
