@@ -470,7 +470,8 @@ public struct ZFFilter
         /// <summary>
         /// Each file listed in the project is named after its parent folder.
         /// Path.GetFileNameWithoutExtension on that folder path gives the folder name, so
-        /// "…/Scan7/x.rcp" becomes "Scan7.tzf".
+        /// "…/Scan7/x.rcp" becomes "Scan7.tzf". Files whose folders share a name are numbered as
+        /// the scans of one file are, "Scan7_1.tzf", "Scan7_2.tzf", so that none overwrites another.
         /// </summary>
         private static List<ConversionCommand> GetRSPCommand(string inFile, string destinationFolder)
         {
@@ -481,7 +482,10 @@ public struct ZFFilter
                 foreach (string f in rcpFiles)
                 {
                     String destinationFolderName = Directory.GetParent(Path.GetFullPath(f)).FullName;
-                    ConversionCommand command = new ConversionCommand(f, GenerateOutFileName(destinationFolder, destinationFolderName));
+                    List<string> sameName = rcpFiles.FindAll(g => Path.GetFileNameWithoutExtension(Directory.GetParent(Path.GetFullPath(g)).FullName) == Path.GetFileNameWithoutExtension(destinationFolderName));
+                    ConversionCommand command = new ConversionCommand(f, sameName.Count > 1 ?
+                        GenerateOutFileName(destinationFolder, destinationFolderName, sameName.IndexOf(f) + 1) :
+                        GenerateOutFileName(destinationFolder, destinationFolderName));
                     command.Add(TokenProjection);
                     commands.Add(command);
                 }
@@ -853,16 +857,21 @@ public struct ZFFilter
 
         /// <summary>
         /// Cancelled is set before the helper is killed, so the ending that follows is reported
-        /// instead of starting a safe-mode restart.
+        /// instead of starting a safe-mode restart. A task already disposed by an earlier Cancel
+        /// has nothing more to end.
         /// </summary>
         public void Cancel(Boolean aKillTask = false)
         {
             Log("[Cancel] Cancel conversion");
             mIsCancelled = true;
+            if (mTask == null)
+            {
+                return;
+            }
 
             mTask.KillSlave();
-            // Only with aKillTask is the task disposed and set to null. After that, StartJob,
-            // WaitJobDone and another Cancel would dereference null.
+            // Only with aKillTask is the task disposed and set to null. After that, StartJob
+            // would dereference null.
             if (aKillTask)
             {
                 mTask.Dispose();
@@ -1002,8 +1011,8 @@ public struct ZFFilter
 
         /// <summary>
         /// A restart happens only for a real failure on the first run. Cancel requests, success, or
-        /// a second failure report the result. The old task is replaced without unsubscribing its
-        /// handlers.
+        /// a second failure report the result. The old task, which has ended, is disposed and
+        /// replaced; its handlers stay, since it reports no second ending.
         /// </summary>
         private void ManageEnding(CastorNet.ErrorCode aExitCode)
         {
@@ -1012,6 +1021,7 @@ public struct ZFFilter
                 Log("[Restarting TZF in safe mode]");
                 isSafeMode = true;
                 mArgs.Add(TokenSafeMode);
+                mTask.Dispose();
                 mTask = GetMaster(mArgs.ToArray());
                 mTask.StartJob();
                 Log("[Safe mode started]");
@@ -1092,9 +1102,18 @@ public struct ZFFilter
             this.mTask.StartJob();
         }
 
+        /// <summary>
+        /// A safe-mode restart replaces the task as the first one ends, so the wait goes on with
+        /// the new one. A task that Cancel disposed ends the wait.
+        /// </summary>
         internal void WaitJobDone()
         {
-            this.mTask.WaitJobDone();
+            CastorNet.MasterTask task = this.mTask;
+            while (task != null)
+            {
+                task.WaitJobDone();
+                task = task == this.mTask ? null : this.mTask;
+            }
         }
 
         /// <summary>

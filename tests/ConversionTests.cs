@@ -123,16 +123,23 @@ namespace Tzf.Net.Tests
 		[InlineData(true)]
 		public void CancelWhileTheHelperWaitsEndsWithoutRestart(bool killTask)
 		{
+			Exception again = null;
+			ManualResetEventSlim cancelledTwice = new ManualResetEventSlim();
 			TzfCreator creator = FlsCreator((importer, options) =>
 			{
 				importer.Cancel(killTask);
+				again = Record.Exception(() => importer.Cancel(killTask));
+				cancelledTwice.Set();
 				return options;
 			}, out ConversionCommand command);
+			// Holds the creator's link to the ended conversion until the second cancel is made.
+			creator.OnConversionDoneEvent += (importer, result) => cancelledTwice.Wait();
 
 			creator.StartImportAsync();
 
 			Assert.Equal(Result.UnkownError, Done());
 			Thread.Sleep(200);
+			Assert.Null(again);
 			Assert.DoesNotContain("[Restarting TZF in safe mode]", mLog);
 			Assert.False(File.Exists(command.Outpath));
 		}
@@ -167,10 +174,11 @@ namespace Tzf.Net.Tests
 				return options;
 			}, out _);
 
-			creator.StartImportAsync();
+			// The sync start returns only once the safe-mode run has ended too.
+			creator.StartImportSync();
 
-			Assert.Equal(Result.SlaveLost, Done());
 			Assert.Equal(2, asked);
+			Assert.Equal(Result.SlaveLost, Done());
 		}
 
 		[Fact]

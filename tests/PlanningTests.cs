@@ -98,13 +98,15 @@ namespace Tzf.Net.Tests
 		{
 			string first = Write(Path.Combine("ScanA", "a.fls"), "");
 			string second = Write(Path.Combine("ScanB", "b.zfs"), "");
-			string rsp = Write("project.rsp", Path.Combine("ScanA", "a.fls") + "\n\n" + second + "\n");
+			string third = Write(Path.Combine("ScanB", "c.fls"), "");
+			string rsp = Write("project.rsp", Path.Combine("ScanA", "a.fls") + "\n\n" + second + "\n" + third + "\n");
 
 			List<ConversionCommand> commands = TzfCreator.GetCommands(rsp, mFolder);
 
-			Assert.Equal(2, commands.Count);
+			Assert.Equal(3, commands.Count);
 			Assert.Equal(Job(first, "ScanA.tzf", "-projection", "-compression=Normal"), commands[0].Params());
-			Assert.Equal(Job(second, "ScanB.tzf", "-projection", "-compression=Normal"), commands[1].Params());
+			Assert.Equal(Job(second, "ScanB_1.tzf", "-projection", "-compression=Normal"), commands[1].Params());
+			Assert.Equal(Job(third, "ScanB_2.tzf", "-projection", "-compression=Normal"), commands[2].Params());
 		}
 
 		/// <summary>
