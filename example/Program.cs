@@ -79,8 +79,6 @@ namespace Tzf.Net.Example
 				running.OnConversionDoneEvent += (importer, result) =>
 				{
 					status = result;
-					// Detached on the thread that raises done, since that thread clears the
-					// creator's link to its helper right after this handler.
 					importer.UnRef();
 					done.Set();
 				};

@@ -365,14 +365,16 @@ public struct ZFFilter
         /// </summary>
         public void UnRef()
         {
-            if (this.master != null)
+            // Read once: the done event clears master on its own thread.
+            Master running = this.master;
+            if (running != null)
             {
-                this.master.OnLogEvent -= new Master.OnStringDelegate(this.master_OnLogEvent);
-                this.master.OnStringEvent -= new Master.OnStringDelegate(this.master_OnStringEvent);
-                this.master.OnProgressEvent -= new Master.ProgressDelegate(this.master_OnProgressEvent);
-                this.master.OnFlsOptionEvent -= new Master.OnFlsOptionRequestDelegate(this.master_OnFlsOptionEvent);
-                this.master.OnZfsOptionEvent -= new Master.OnZfsOptionRequestDelegate(this.master_OnZfsOptionEvent);
-                this.master.OnJobDoneEvent -= new Master.OnJobDoneDelegate(this.master_OnJobDoneEvent);
+                running.OnLogEvent -= new Master.OnStringDelegate(this.master_OnLogEvent);
+                running.OnStringEvent -= new Master.OnStringDelegate(this.master_OnStringEvent);
+                running.OnProgressEvent -= new Master.ProgressDelegate(this.master_OnProgressEvent);
+                running.OnFlsOptionEvent -= new Master.OnFlsOptionRequestDelegate(this.master_OnFlsOptionEvent);
+                running.OnZfsOptionEvent -= new Master.OnZfsOptionRequestDelegate(this.master_OnZfsOptionEvent);
+                running.OnJobDoneEvent -= new Master.OnJobDoneDelegate(this.master_OnJobDoneEvent);
                 this.master = null;
             }
         }
@@ -705,9 +707,10 @@ public struct ZFFilter
 
         public void Cancel(bool aKillTask = false)
         {
-            if (this.master != null)
+            Master running = this.master;
+            if (running != null)
             {
-                this.master.Cancel(aKillTask);
+                running.Cancel(aKillTask);
             }
         }
 
