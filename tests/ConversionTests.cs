@@ -9,7 +9,7 @@ using Xunit;
 namespace Tzf.Net.Tests
 {
 	/// <summary>
-	/// Jobs 4 to 9, through the helper that the test project builds beside its own executable.
+	/// Conversions through the helper that the test project builds beside its own executable.
 	/// The tests of one class run one after another, so only one helper runs at a time.
 	/// </summary>
 	public class ConversionTests : IDisposable

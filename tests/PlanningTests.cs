@@ -8,7 +8,7 @@ using Xunit;
 namespace Tzf.Net.Tests
 {
 	/// <summary>
-	/// Jobs 1, 2, 3 and 10: planning, flags, file types and the raw layout of the option structs.
+	/// Planning, flags, file types and the raw layout of the option structs.
 	/// </summary>
 	public class PlanningTests : IDisposable
 	{
