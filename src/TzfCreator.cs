@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Diagnostics;
-using Tzf.Net;
 
 
 namespace Tzf.Net
@@ -1054,8 +1053,8 @@ public struct ZFFilter
         /// </summary>
         private CastorNet.DataMessage mTask_OnSendReceiveData(CastorNet.DataMessage message)
         {
-            Log($"[SendReceiveDataMessageEvent] {(DataCode)(long)message.code}");
-            switch ((DataCode)(long)message.code)
+            Log($"[SendReceiveDataMessageEvent] {(DataCode)message.code}");
+            switch ((DataCode)message.code)
             {
                 case DataCode.Ask_FLS_Options:
                     {
