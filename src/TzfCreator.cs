@@ -482,11 +482,11 @@ public struct ZFFilter
                 List<string> rcpFiles = GridImporter.utils.GetRSPFileList(inFile);
                 foreach (string f in rcpFiles)
                 {
-                    String destinationFolderName = Directory.GetParent(Path.GetFullPath(f)).FullName;
-                    List<string> sameName = rcpFiles.FindAll(g => Path.GetFileNameWithoutExtension(Directory.GetParent(Path.GetFullPath(g)).FullName) == Path.GetFileNameWithoutExtension(destinationFolderName));
+                    String scanFolder = Directory.GetParent(Path.GetFullPath(f)).FullName;
+                    List<string> sameName = rcpFiles.FindAll(g => Path.GetFileNameWithoutExtension(Directory.GetParent(Path.GetFullPath(g)).FullName) == Path.GetFileNameWithoutExtension(scanFolder));
                     ConversionCommand command = new ConversionCommand(f, sameName.Count > 1 ?
-                        GenerateOutFileName(destinationFolder, destinationFolderName, sameName.IndexOf(f) + 1) :
-                        GenerateOutFileName(destinationFolder, destinationFolderName));
+                        GenerateOutFileName(destinationFolder, scanFolder, sameName.IndexOf(f) + 1) :
+                        GenerateOutFileName(destinationFolder, scanFolder));
                     command.Add(TokenProjection);
                     commands.Add(command);
                 }
@@ -908,17 +908,17 @@ public struct ZFFilter
         {
             // The helper executable must sit in the same folder as the running process's main
             // module.
-            CastorNet.MasterTask mTask = new CastorNet.MasterTask(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\ConvertToTZFApp.exe", args);
-            mTask.OnDataMessage += mTask_OnDataMessage;
-            mTask.OnLogMessage += mTask_OnLogMessage;
-            mTask.OnSendReceiveData += mTask_OnSendReceiveData;
-            mTask.OnSlaveError += mTask_OnSlaveError;
-            mTask.OnSlaveJobDone += mTask_OnSlaveJobDone;
-            mTask.OnSlaveLost += mTask_OnSlaveLost;
-            mTask.OnSlaveProgress += mTask_OnSlaveProgress;
-            mTask.OnSlaveStdOut += mTask_OnSlaveStdOut;
-            mTask.OnStringMessage += mTask_OnStringMessage;
-            return mTask;
+            CastorNet.MasterTask task = new CastorNet.MasterTask(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\ConvertToTZFApp.exe", args);
+            task.OnDataMessage += mTask_OnDataMessage;
+            task.OnLogMessage += mTask_OnLogMessage;
+            task.OnSendReceiveData += mTask_OnSendReceiveData;
+            task.OnSlaveError += mTask_OnSlaveError;
+            task.OnSlaveJobDone += mTask_OnSlaveJobDone;
+            task.OnSlaveLost += mTask_OnSlaveLost;
+            task.OnSlaveProgress += mTask_OnSlaveProgress;
+            task.OnSlaveStdOut += mTask_OnSlaveStdOut;
+            task.OnStringMessage += mTask_OnStringMessage;
+            return task;
         }
 
         /// <summary>
